@@ -546,13 +546,13 @@ namespace VeldaTro.Scotland.Portable.Library
                     }
                 }
                 // The start position skips the byte-order mark: 3 bytes for UTF-8, 2 for
-                // big-endian Unicode, none otherwise.
+                // Unicode (UTF-16, FF FE), none otherwise.
                 suid.FileStreamData.Position = 0;
                 if (suid.Iwo.Ifo.Idfe == InputDataFileEncoding.UTF8)
                 {
                     suid.FileStreamData.Position = 3;
                 }
-                else if (suid.Iwo.Ifo.Idfe == InputDataFileEncoding.BigEndianUnicode)
+                else if (suid.Iwo.Ifo.Idfe == InputDataFileEncoding.Unicode)
                 {
                     suid.FileStreamData.Position = 2;
                 }
@@ -989,6 +989,7 @@ namespace VeldaTro.Scotland.Portable.Library
                             // Writes all 64 front bytes, so the lock areas at 56 and 60 are
                             // rewritten along with the data.
                             suid.FileStreamIndex.Write(asInfo, 0, 64);
+                            suid.FileStreamIndex.Flush();
                             return true;
                         }
                         catch (IOException)
@@ -1208,6 +1209,7 @@ namespace VeldaTro.Scotland.Portable.Library
                             // the reader uses.
                             suid.FileStreamIndex.Position = 64 + 32 * (suid.SlotNumberInUse - 1);
                             suid.FileStreamIndex.Write(asBytes, 0, 32);
+                            suid.FileStreamIndex.Flush();
                             return true;
                         }
                         catch (IOException)
@@ -1464,6 +1466,7 @@ namespace VeldaTro.Scotland.Portable.Library
                 suid.Sdis.ByteLength = asBytesOut.Length;
                 suid.Sdis.AddressInData = lendLastRead + 1;
                 suid.Sdis.SlotSequence++;
+                suid.Sdis.SerialNumber = newSerial;
                 if (!WriteRecordToManagedData(suid, asBytesOut))
                 {
                     DataIndexFileFrontAddUnlock(suid);
