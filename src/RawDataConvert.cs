@@ -15,10 +15,8 @@ namespace VeldaTro.Scotland.Portable.Library
             {
                 width = line.Length - start;
             }
-            if (!long.TryParse(line.Substring(start, width).Trim(), out value))
-            {
-                value = 0;
-            }
+            // TryParse leaves 0 where the field holds no number.
+            long.TryParse(line.Substring(start, width).Trim(), out value);
         }
 
         // The number right-aligned in width characters.
