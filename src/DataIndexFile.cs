@@ -79,8 +79,7 @@ namespace VeldaTro.Scotland.Portable.Library
         public long SerialNumber { get; set; }
         public int SlotNumber { get; set; }
         public int SlotSequence { get; set; }
-        // Starts true: a serial just found in the index is present.
-        public bool HasBeenFound { get; set; } = true;
+        public bool HasBeenFound { get; set; }
         public bool HasBeenRead { get; set; }
     }
 }

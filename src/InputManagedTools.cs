@@ -110,12 +110,18 @@ namespace VeldaTro.Scotland.Portable.Library
                 }
                 if(boolInputIndexFileNew)
                 {
-                    BuildDataIndexFile(suid, true);
+                    if (!BuildDataIndexFile(suid, true))
+                    {
+                        return false;
+                    }
                     MessageBox.Show(AllTexts.INF_File_Created + Environment.NewLine + suid.StrInputIndexFile, AllTexts.INF_Banner_Information, MessageBoxButton.OK, MessageBoxImage.Information);
                     ReadWholeDataIndexFile(suid);
                 }
-
-                suid.FileStreamIndex = new FileStream(suid.StrInputIndexFile, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+                else
+                {
+                    // A new index is left open, shared, by BuildDataIndexFile.
+                    suid.FileStreamIndex = new FileStream(suid.StrInputIndexFile, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+                }
                 return true;
             }
             catch (Exception e)
@@ -209,9 +215,10 @@ namespace VeldaTro.Scotland.Portable.Library
         {
             try
             {
-                // Skips the 3-byte UTF-8 byte-order mark before the header row. The header size is
-                // then the position after that row, mark included.
-                suid.FileStreamData.Position = 3;
+                // Skips the byte-order mark before the header row: 3 bytes for UTF-8, 2 for
+                // Unicode, none otherwise. The header size is then the position after that row,
+                // mark included.
+                suid.FileStreamData.Position = suid.Iwo.Ifo.Idfe == InputDataFileEncoding.UTF8 ? 3 : (suid.Iwo.Ifo.Idfe == InputDataFileEncoding.Unicode ? 2 : 0);
                 bool lastLine;
                 string strLine;
                 if (!ReadLineFromDataManaged(suid, out lastLine, out strLine))
@@ -251,7 +258,10 @@ namespace VeldaTro.Scotland.Portable.Library
         {
             try
             {
-                DataIndexFileFrontRead(suid);
+                if (!DataIndexFileFrontRead(suid))
+                {
+                    return false;
+                }
                 // The encoding recorded in the index wins over the one detected from the data
                 // file.
                 if (suid.Iwo.Ifo.Idfe != suid.Sdif.Idfe)
@@ -314,7 +324,10 @@ namespace VeldaTro.Scotland.Portable.Library
         {
             try
             {
-                DataIndexFileFrontRead(suid);
+                if (!DataIndexFileFrontRead(suid))
+                {
+                    return false;
+                }
                 suid.SerialNumbersInManaged = new SortedDictionary<long, SerialNumberInManaged>();
 
                 // Records the rebuild counter seen now; DataIndexFileFrontLockAndRead compares
@@ -413,6 +426,7 @@ namespace VeldaTro.Scotland.Portable.Library
                             sim.SerialNumber = suid.Sdis.SerialNumber;
                             sim.SlotNumber = i;
                             sim.SlotSequence = suid.Sdis.SlotSequence;
+                            sim.HasBeenFound = true;
                             suid.SerialNumbersInManaged.Add(suid.Sdis.SerialNumber, sim);
                         }
                         suid.UsedSpaceSizeNow += suid.Sdis.ByteLength;
@@ -450,7 +464,10 @@ namespace VeldaTro.Scotland.Portable.Library
         {
             try
             {
-                DataIndexFileFrontRead(suid);
+                if (!DataIndexFileFrontRead(suid))
+                {
+                    return false;
+                }
 
                 // Only slots added after the last known count are read; existing slots are not
                 // revisited here.
@@ -1316,7 +1333,10 @@ namespace VeldaTro.Scotland.Portable.Library
             try
             {
                 // Taken here and released by the caller.
-                DataIndexFileFrontAddLock(suid);
+                if (!DataIndexFileFrontAddLock(suid))
+                {
+                    return false;
+                }
                 try
                 {
                     position = suid.FileStreamData.Length;
@@ -1378,6 +1398,7 @@ namespace VeldaTro.Scotland.Portable.Library
             {
                 if (!DataIndexFileFrontLockAndRead(suid))
                 {
+                    DataIndexFileSlotUnlock(suid);
                     return false;
                 }
                 suid.Sdif.SequenceAnyChange ++;
@@ -1843,7 +1864,12 @@ namespace VeldaTro.Scotland.Portable.Library
             // rebuild skips such lines.
             string strE = new string(' ', suid.Sdis.ByteLength - Environment.NewLine.Length) + Environment.NewLine;
             byte[] asBytes;
-            if (suid.Iwo.Ifo.Idft == InputDataFileType.ASC)
+            // UTF-16 takes 2 bytes a character, so half as many characters fill the same bytes.
+            if (CheckEncoding.GetEncodingFromIdfe(suid.Iwo.Ifo.Idfe) == Encoding.Unicode)
+            {
+                asBytes = Encoding.Unicode.GetBytes(new string(' ', suid.Sdis.ByteLength / 2 - Environment.NewLine.Length) + Environment.NewLine);
+            }
+            else if (suid.Iwo.Ifo.Idft == InputDataFileType.ASC)
             {
                 asBytes = Encoding.ASCII.GetBytes(strE + Environment.NewLine);
             }
