@@ -1865,7 +1865,7 @@ namespace VeldaTro.Scotland.Portable.Library
             string strE = new string(' ', suid.Sdis.ByteLength - Environment.NewLine.Length) + Environment.NewLine;
             byte[] asBytes;
             // UTF-16 takes 2 bytes a character, so half as many characters fill the same bytes.
-            if (CheckEncoding.GetEncodingFromIdfe(suid.Iwo.Ifo.Idfe) == Encoding.Unicode)
+            if (suid.Iwo.Ifo.Idfe == InputDataFileEncoding.Unicode)
             {
                 asBytes = Encoding.Unicode.GetBytes(new string(' ', suid.Sdis.ByteLength / 2 - Environment.NewLine.Length) + Environment.NewLine);
             }
