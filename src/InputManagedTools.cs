@@ -232,18 +232,18 @@ namespace VeldaTro.Scotland.Portable.Library
                     MessageBox.Show(suid.StrInputDataFile + Environment.NewLine + AllTexts.ERR_File_Empty, AllTexts.INF_Banner_Request, MessageBoxButton.OK, MessageBoxImage.Error);
                     return false;
                 }
-                string strH = ((DataRecordBlock)(suid.Drb)).OutputCSVHeaderToString();
+                string strHeader = ((DataRecordBlock)(suid.Drb)).OutputCSVHeaderToString();
                 // The header is compared trimmed and case-insensitive. Its hash, taken on
                 // upper-case text, is stored in the index front, so the index check can tell when
                 // the column layout has changed.
-                if (0 != string.Compare(strLine.Trim(), strH.Trim(), true))
+                if (0 != string.Compare(strLine.Trim(), strHeader.Trim(), true))
                 {
                     MessageBox.Show(suid.StrInputDataFile + Environment.NewLine + AllTexts.ERR_File_Header, AllTexts.INF_Banner_Request, MessageBoxButton.OK, MessageBoxImage.Error);
                     return false;
                 }
                 // Must stay upper-cased to match the hash written by BuildDataIndexFile through
                 // HashHeader.
-                suid.HashHeader = InputGeneral.SimpleHash(strH.ToUpper());
+                suid.HashHeader = InputGeneral.SimpleHash(strHeader.ToUpper());
                 return true;
             }
             catch (Exception e)
@@ -442,13 +442,13 @@ namespace VeldaTro.Scotland.Portable.Library
                 }
                 if (lstRemove.Count > 0)
                 {
-                    StringBuilder sbDups = new StringBuilder();
+                    StringBuilder sbRemoved = new StringBuilder();
                     foreach (long lr in lstRemove)
                     {
-                        sbDups.Append(lr.ToString() + " ");
+                        sbRemoved.Append(lr.ToString() + " ");
                         suid.SerialNumbersInManaged.Remove(lr);
                     }
-                    MessageBox.Show(sbDups.ToString() + Environment.NewLine + AllTexts.INF_Serial_Deleted, AllTexts.INF_Banner_Information, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(sbRemoved.ToString() + Environment.NewLine + AllTexts.INF_Serial_Deleted, AllTexts.INF_Banner_Information, MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 return true;
             }
@@ -1522,7 +1522,7 @@ namespace VeldaTro.Scotland.Portable.Library
             Encoding encodingUse = CheckEncoding.GetEncodingFromIdfe(suid.Iwo.Ifo.Idfe);
             line = null;
             lastLine = false;
-            bool findEndPart2 = false;
+            bool inQuotes = false;
             try
             {
                 List<byte> lstBytes = new List<byte>();
@@ -1553,7 +1553,7 @@ namespace VeldaTro.Scotland.Portable.Library
                     // line ending inside a quoted field stays part of the record.
                     if (suid.Iwo.Ifo.Idft == InputDataFileType.XLSX && currentByte == 34)
                     {
-                        findEndPart2 = !findEndPart2;
+                        inQuotes = !inQuotes;
                     }
                     else if (secondByte == 0 && currentByte == (byte)13)
                     {
@@ -1562,7 +1562,7 @@ namespace VeldaTro.Scotland.Portable.Library
                         {
                             suid.FileStreamData.ReadByte();
                         }
-                        if (!findEndPart2)
+                        if (!inQuotes)
                         {
                             break;
                         }
@@ -1749,11 +1749,11 @@ namespace VeldaTro.Scotland.Portable.Library
                                     ms.Write(asBytes, (int)lc.Identifier - 1, iRead);
                                     ms.Position = 0;
                                     BinaryReader br = new BinaryReader(ms, encodingUse);
-                                    char[] ar = br.ReadChars(iRead);
-                                    sb.Append(ar);
+                                    char[] acRead = br.ReadChars(iRead);
+                                    sb.Append(acRead);
                                     if (fixedWidth)
                                     {
-                                        int index = ar.Length;
+                                        int index = acRead.Length;
                                         while (index++ < iRead)
                                         {
                                             sb.Append(' ');
@@ -1862,7 +1862,7 @@ namespace VeldaTro.Scotland.Portable.Library
         {
             // Overwrites a vacated record with spaces and a line ending of the same length; the
             // rebuild skips such lines.
-            string strE = new string(' ', suid.Sdis.ByteLength - Environment.NewLine.Length) + Environment.NewLine;
+            string strBlank = new string(' ', suid.Sdis.ByteLength - Environment.NewLine.Length) + Environment.NewLine;
             byte[] asBytes;
             // UTF-16 takes 2 bytes a character, so half as many characters fill the same bytes.
             if (suid.Iwo.Ifo.Idfe == InputDataFileEncoding.Unicode)
@@ -1871,11 +1871,11 @@ namespace VeldaTro.Scotland.Portable.Library
             }
             else if (suid.Iwo.Ifo.Idft == InputDataFileType.ASC)
             {
-                asBytes = Encoding.ASCII.GetBytes(strE + Environment.NewLine);
+                asBytes = Encoding.ASCII.GetBytes(strBlank + Environment.NewLine);
             }
             else
             {
-                asBytes = Encoding.UTF8.GetBytes(strE + Environment.NewLine);
+                asBytes = Encoding.UTF8.GetBytes(strBlank + Environment.NewLine);
             }
             // The space freed here no longer counts as used.
             suid.UsedSpaceSizeNow -= suid.Sdis.ByteLength;
@@ -2078,60 +2078,60 @@ namespace VeldaTro.Scotland.Portable.Library
                 }
                 sw.Write(strUse);
                 sw.Flush();
-                int iis = (int)ms.Position;
+                int iBytes = (int)ms.Position;
 
                 ms.Position = 0;
-                byte[] as1 = new byte[iis];
+                byte[] asEncoded = new byte[iBytes];
 
-                ms.Read(as1, 0, iis);
+                ms.Read(asEncoded, 0, iBytes);
                 sw.Close();
 
                 // Trailing spaces that push the encoded field over its width are dropped first, so
                 // padding alone never counts as an overflow.
-                while (iis > iRead && as1[iis - 1] == Convert.ToByte(' '))
+                while (iBytes > iRead && asEncoded[iBytes - 1] == Convert.ToByte(' '))
                 {
-                    iis--;
+                    iBytes--;
                 }
 
-                byte[] as2 = new byte[iRead];
+                byte[] asField = new byte[iRead];
                 // Text still too long after dropping spaces is reported and cut to the field
                 // width.
-                if (iis > iRead)
+                if (iBytes > iRead)
                 {
                     MessageBox.Show(AllTexts.ERR_Text_Long + ": " + strUse, AllTexts.INF_Banner_Request, MessageBoxButton.OK, MessageBoxImage.Error);
-                    Array.Copy(as1, as2, iRead);
+                    Array.Copy(asEncoded, asField, iRead);
                 }
                 else
                 {
-                    Array.Copy(as1, as2, iis);
+                    Array.Copy(asEncoded, asField, iBytes);
 
                     // Short fields are padded with spaces to the full width, which keeps every
                     // later field at its fixed column.
-                    while (iis < iRead)
+                    while (iBytes < iRead)
                     {
-                        as2[iis++] = Convert.ToByte(' ');
+                        asField[iBytes++] = Convert.ToByte(' ');
                     }
                 }
 
                 // After a cut, the end is walked back to a byte the encoding accepts as a last
                 // byte, so a multi-byte character is not split; the freed bytes become spaces.
-                if (iis > iRead)
+                if (iBytes > iRead)
                 {
-                    iis = iRead;
-                    while (iis != 0)
+                    iBytes = iRead;
+                    while (iBytes != 0)
                     {
-                        if (CheckEncoding.IsOKAsLastByte(encodingUse, as2, iis - 1))
+                        if (CheckEncoding.IsOKAsLastByte(encodingUse, asField, iBytes - 1))
                         {
                             break;
                         }
-                        iis--;
+                        iBytes--;
                     }
-                    while (iis < iRead)
+                    while (iBytes < iRead)
                     {
-                        as2[iis++] = Convert.ToByte(' ');
+                        asField[iBytes++] = Convert.ToByte(' ');
                     }
                 }
-                Array.Copy(as2, 0, asBytesOutAll, (int)lc.Identifier - 1, iRead);
+                Array.Copy(asField, 0, asBytesOutAll, (int)lc.Identifier - 1, iRead);
             }
         }
 
