@@ -70,7 +70,7 @@ namespace VeldaTro.Scotland.Portable.Library
                     // open; it is closed so the FileStream below can open the file.
                     if(suid.Iwo.Ifo.Idft == InputDataFileType.XLSX)
                     {
-                        ((DataRecordBlock)(suid.Drb)).sfd.SwSpread.Close();
+                        ((DataRecordBlock)suid.Drb).sfd.SwSpread.Close();
                     }
                 }
 
@@ -232,7 +232,7 @@ namespace VeldaTro.Scotland.Portable.Library
                     MessageBox.Show(suid.StrInputDataFile + Environment.NewLine + AllTexts.ERR_File_Empty, AllTexts.INF_Banner_Request, MessageBoxButton.OK, MessageBoxImage.Error);
                     return false;
                 }
-                string strHeader = ((DataRecordBlock)(suid.Drb)).OutputCSVHeaderToString();
+                string strHeader = ((DataRecordBlock)suid.Drb).OutputCSVHeaderToString();
                 // The header is compared trimmed and case-insensitive. Its hash, taken on
                 // upper-case text, is stored in the index front, so the index check can tell when
                 // the column layout has changed.
@@ -1278,14 +1278,12 @@ namespace VeldaTro.Scotland.Portable.Library
                 {
                     asBytes = encodingUse.GetBytes(strRecord);
                 }
-                byte[] asTemp = new byte[asBytes.Length];
-                Array.Copy(asBytes, asTemp, asBytes.Length);
 
                 // The end of line uses the record's encoding, so in UTF-16 CR LF takes 4 bytes.
                 byte[] asEOL = encodingUse.GetBytes(Environment.NewLine);
-                asBytesOut = new byte[asTemp.Length + asEOL.Length];
-                Array.Copy(asTemp, asBytesOut, asTemp.Length);
-                Array.Copy(asEOL, 0, asBytesOut, asTemp.Length, asEOL.Length);
+                asBytesOut = new byte[asBytes.Length + asEOL.Length];
+                Array.Copy(asBytes, asBytesOut, asBytes.Length);
+                Array.Copy(asEOL, 0, asBytesOut, asBytes.Length, asEOL.Length);
 
                 long lendLastRead;
                 // On success this leaves the append lock at 60 held. It is released only after the
@@ -1451,8 +1449,7 @@ namespace VeldaTro.Scotland.Portable.Library
                    
                     // The record is written at exactly the slot's old length, so the address and
                     // length in the index stay valid.
-                    asBytes = new byte[suid.Sdis.ByteLength];
-                    Array.Copy(asTry, asBytes, suid.Sdis.ByteLength);
+                    asBytes = asTry;
                     suid.Sdis.SlotSequence ++;
                     suid.Sdis.SerialNumber = newSerial;
                     DataIndexFileSlotWrite(suid);
@@ -1555,7 +1552,7 @@ namespace VeldaTro.Scotland.Portable.Library
                     {
                         inQuotes = !inQuotes;
                     }
-                    else if (secondByte == 0 && currentByte == (byte)13)
+                    else if (secondByte == 0 && currentByte == 13)
                     {
                         suid.FileStreamData.ReadByte();
                         if (encodingUse == Encoding.Unicode)
