@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using VeldaTro.Scotland.Library;
-using VeldaTro.Scotland.Portable.Library;
 using Microsoft.Win32;
 using VeldaTro.Scotland.Controls;
 
@@ -167,7 +166,7 @@ namespace VeldaTro.Scotland.Portable.Library
         {
             try
             {
-                Microsoft.Win32.OpenFileDialog sdOpenFile = new Microsoft.Win32.OpenFileDialog
+                OpenFileDialog sdOpenFile = new OpenFileDialog
                 {
                     Title = AllTexts.INF_Open_Data,
                     InitialDirectory = Path.GetDirectoryName(strFileToUse),
@@ -1654,7 +1653,7 @@ namespace VeldaTro.Scotland.Portable.Library
 
             try
             {
-                System.Text.StringBuilder currentField = new System.Text.StringBuilder();
+                StringBuilder currentField = new StringBuilder();
 
                 for (int i = 0; i < line.Length; i++)
                 {
@@ -1713,7 +1712,7 @@ namespace VeldaTro.Scotland.Portable.Library
                             suid.FileStreamData.Read(asBytes, 0, suid.Sdis.ByteLength);
                             if (suid.Iwo.Ifo.Idft == InputDataFileType.ASC)
                             {
-                                System.Text.StringBuilder sb = new System.Text.StringBuilder();
+                                StringBuilder sb = new StringBuilder();
                                 foreach (ListLongCount lc in suid.Partsllcc)
                                 {
                                     // Rebuilds a fixed-width record from the stored bytes field by
@@ -2004,8 +2003,8 @@ namespace VeldaTro.Scotland.Portable.Library
                 // The report is written under a relative name, beside the current directory, not
                 // the index.
                 string strPath = Path.GetFileNameWithoutExtension(suid.StrInputIndexFile) + "Report.xlsx";
-                VeldaTro.Scotland.Library.OpenXMLHandling.CreateExcelDocument(ds, strPath);
-                VeldaTro.Scotland.Library.OpenXMLHandling.ViewFileInExcel(suid.Ps, strPath);
+                OpenXMLHandling.CreateExcelDocument(ds, strPath);
+                OpenXMLHandling.ViewFileInExcel(suid.Ps, strPath);
                 return;
             }
             catch (Exception e)
